@@ -1,0 +1,17 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace DrasaFen.ProjectBase.EntityFramework.Entities;
+
+/// <summary>
+/// Сущность базы данных.
+/// </summary>
+public abstract class BaseEntity
+{
+	/// <summary>
+	/// Идентификатор сущности.
+	/// </summary>
+	[Key]
+	[DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+	public long Id { get; set; }
+}
