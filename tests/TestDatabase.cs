@@ -134,6 +134,15 @@ public sealed class TestDatabase : IDisposable
 		return repository;
 	}
 
+	/// <summary>
+	/// The names of the stored items, by id.
+	/// </summary>
+	public string[] Names()
+	{
+		using var context = NewContext();
+		return context.Items.OrderBy(e => e.Id).Select(e => e.Name).ToArray();
+	}
+
 	public void Dispose()
 	{
 		Connection.Dispose();
