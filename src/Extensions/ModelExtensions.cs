@@ -56,19 +56,21 @@ public static class ModelExtensions
 		var tModel = typeof(TModel);
 
 		// A cached miss returns at once without scanning properties again.
-		if (_knownModelsWithNoTransformer.Contains((tEntity, tModel)))
-		{
-			entityTransformerExpr = null;
-			return false;
-		}
+		lock (_knownModelsWithNoTransformer)
+			if (_knownModelsWithNoTransformer.Contains((tEntity, tModel)))
+			{
+				entityTransformerExpr = null;
+				return false;
+			}
 
 		// A cached value that is not this exact expression type falls through to a fresh scan.
-		if (_knownEntityTransformets.TryGetValue((tEntity, tModel), out var entityTransformerExprBase))
-			if (entityTransformerExprBase is Expression<Func<TEntity, TEntity>> exprFunc)
-			{
-				entityTransformerExpr = exprFunc;
-				return true;
-			}
+		lock (_knownEntityTransformets)
+			if (_knownEntityTransformets.TryGetValue((tEntity, tModel), out var entityTransformerExprBase))
+				if (entityTransformerExprBase is Expression<Func<TEntity, TEntity>> exprFunc)
+				{
+					entityTransformerExpr = exprFunc;
+					return true;
+				}
 
 		// Walks the model type and its base types, taking the first public static property whose
 		// value is an entity-to-entity expression, such as a projection that picks which related
@@ -82,8 +84,8 @@ public static class ModelExtensions
 			.Where(e => e != null)
 			.FirstOrDefault();
 
-		// Lookups run without the lock, so the dictionary and set can be read while another thread
-		// writes them.
+		// Lookups and writes take the same lock, so the dictionary and set are never read while
+		// another thread writes them.
 		if (entityTransformerExpr is null)
 			lock (_knownModelsWithNoTransformer)
 				_knownModelsWithNoTransformer.Add((tEntity, tModel));

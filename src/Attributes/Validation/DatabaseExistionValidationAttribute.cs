@@ -75,15 +75,16 @@ public class DatabaseExistionValidationAttribute : ValidationAttribute {
   private IQueryable<TEntity> GetQueryable<TEntity>(IServiceProvider provider)
       where TEntity : class {
     var logger = provider.GetRequiredService<ILogger<DatabaseExistionValidationAttribute>>();
-    // The emptiness check happens outside the lock, so two concurrent first calls can both scan;
-    // the later one overwrites the same entries.
-    if (_entityToDbContext.Count < 1) {
-      logger.LogDebug("Gathering entity type to context type relations");
-      var dbContextTypes = AppDomain.CurrentDomain.GetAssemblies()
-          .SelectMany(e => e.GetTypes())
-          .Where(e => e.IsAssignableTo<DbContext>() && e.IsClass && !e.IsAbstract)
-          .ToList();
-      lock (_entityToDbContext) {
+    // The emptiness check, the fill and the lookup share one lock, so a concurrent first call
+    // waits until the map is complete.
+    Type? contextType;
+    lock (_entityToDbContext) {
+      if (_entityToDbContext.Count < 1) {
+        logger.LogDebug("Gathering entity type to context type relations");
+        var dbContextTypes = AppDomain.CurrentDomain.GetAssemblies()
+            .SelectMany(e => e.GetTypes())
+            .Where(e => e.IsAssignableTo<DbContext>() && e.IsClass && !e.IsAbstract)
+            .ToList();
         foreach (var dbContextType in dbContextTypes) {
           if (provider.GetService(dbContextType) is not DbContext dbc) {
             logger.LogDebug("DbContext '{FullName}' can not be got from service provider", dbContextType.FullName);
@@ -96,8 +97,9 @@ public class DatabaseExistionValidationAttribute : ValidationAttribute {
           }
         }
       }
+      _entityToDbContext.TryGetValue(_entityType, out contextType);
     }
-    if (_entityToDbContext.TryGetValue(_entityType, out Type? contextType)) {
+    if (contextType is not null) {
       if (provider.GetService(contextType) is DbContext dbc) {
         // No tracking, since the query only reads values to test existence.
         return dbc.Set<TEntity>().AsNoTracking();
