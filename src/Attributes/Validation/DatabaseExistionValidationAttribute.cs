@@ -36,7 +36,7 @@ public class DatabaseExistionValidationAttribute : ValidationAttribute {
       this(entityType, propertyName, nullable) {
     // Looks up the predicate among public and then non-public static members; members that cannot
     // be read yield null and are skipped.
-    var m = _staticMemberBindingFlags
+    var memberValues = _staticMemberBindingFlags
         .SelectMany(e => {
           return expressionPredicateType.GetMember(expressionPredicateName, e);
         })
@@ -55,7 +55,7 @@ public class DatabaseExistionValidationAttribute : ValidationAttribute {
     var exprType = typeof(Expression<>).MakeGenericType(funcType);
     // Only an Expression<Func<TEntity, bool>> for this entity type is accepted, so the predicate
     // can be translated into the database query.
-    _expressionPredicate = m.OfType<Expression>()
+    _expressionPredicate = memberValues.OfType<Expression>()
         .FirstOrDefault(e => e.GetType().IsAssignableTo(exprType))
         ?? throw new MissingMemberException($"Member \"{expressionPredicateName}\" is not present in type \"{expressionPredicateType.FullName}\" or is not static property or field assignable to Expression<Func<{_entityType.FullName}, bool>>");
   }
@@ -146,16 +146,14 @@ public class DatabaseExistionValidationAttribute : ValidationAttribute {
     var foundValues = ApplyPredicate(queryable)
       .Select(selector)
       .Where(e => values.Contains(e));
-    var result = values.Except(foundValues.AsEnumerable())
+    return values.Except(foundValues.AsEnumerable())
       .ToList();
-    return result;
   }
   private IList GetMissingValuesNonGeneric(IServiceProvider provider, ICollection<object> values) {
-    var getMissingErrisMethod = GetType().GetMethod("GetMissingValues", BindingFlags.Instance | BindingFlags.NonPublic)!.MakeGenericMethod(_entityType, _property.PropertyType);
+    var getMissingValuesMethod = GetType().GetMethod("GetMissingValues", BindingFlags.Instance | BindingFlags.NonPublic)!.MakeGenericMethod(_entityType, _property.PropertyType);
     // Items must be converted to a typed list so Contains can be translated for the property type.
-    var typedArray = values.ToTypedList(_property.PropertyType);
-    var result = getMissingErrisMethod.Invoke(this, [provider, typedArray]) as IList ?? throw new InvalidOperationException();
-    return result;
+    var typedList = values.ToTypedList(_property.PropertyType);
+    return getMissingValuesMethod.Invoke(this, [provider, typedList]) as IList ?? throw new InvalidOperationException();
   }
   protected override ValidationResult? IsValid(object? value, ValidationContext validationContext) {
     // Strings are enumerable but count as a single value, not a list.
