@@ -19,7 +19,7 @@ public static class ModelExtensions
 	/// Caches per entity and model pair; a model with no transformer is recorded separately so
 	/// reflection runs once per pair.
 	/// </summary>
-	private static readonly Dictionary<(Type TEntity, Type TModel), Expression> _knownEntityTransformets = new();
+	private static readonly Dictionary<(Type TEntity, Type TModel), Expression> _knownEntityTransformers = new();
 	private static readonly HashSet<(Type TEntity, Type TModel)> _knownModelsWithNoTransformer = new();
 
 	/// <summary>
@@ -64,8 +64,8 @@ public static class ModelExtensions
 			}
 
 		// A cached value that is not this exact expression type falls through to a fresh scan.
-		lock (_knownEntityTransformets)
-			if (_knownEntityTransformets.TryGetValue((tEntity, tModel), out var entityTransformerExprBase))
+		lock (_knownEntityTransformers)
+			if (_knownEntityTransformers.TryGetValue((tEntity, tModel), out var entityTransformerExprBase))
 				if (entityTransformerExprBase is Expression<Func<TEntity, TEntity>> exprFunc)
 				{
 					entityTransformerExpr = exprFunc;
@@ -90,8 +90,8 @@ public static class ModelExtensions
 			lock (_knownModelsWithNoTransformer)
 				_knownModelsWithNoTransformer.Add((tEntity, tModel));
 		else
-			lock (_knownEntityTransformets)
-				_knownEntityTransformets[(tEntity, tModel)] = entityTransformerExpr;
+			lock (_knownEntityTransformers)
+				_knownEntityTransformers[(tEntity, tModel)] = entityTransformerExpr;
 
 		return entityTransformerExpr != null;
 	}
