@@ -46,18 +46,18 @@ public static class EntityFrameworkExtensions
 			foreach (var property in entityType.GetProperties())
 			{
 				//Задать обычные значения по-умолчанию.
-				var attribute = property.PropertyInfo?.GetCustomAttribute<DefaultValueAttribute>();
+				var defaultValueAttribute = property.PropertyInfo?.GetCustomAttribute<DefaultValueAttribute>();
 				// Generated columns are skipped, since a constant default would clash with the
 				// database producing the value.
-				if (attribute != null && property.ValueGenerated == ValueGenerated.Never)
-					property.SetDefaultValue(attribute.Value);
+				if (defaultValueAttribute != null && property.ValueGenerated == ValueGenerated.Never)
+					property.SetDefaultValue(defaultValueAttribute.Value);
 
 				//Задать динамические значения по-умолчанию.
-				var attribute2 = property.PropertyInfo?.GetCustomAttribute<DefaultValueSqlAttribute>();
+				var defaultValueSqlAttribute = property.PropertyInfo?.GetCustomAttribute<DefaultValueSqlAttribute>();
 				// Keys are let through even when generated, so an SQL default such as a sequential
 				// id can feed an identity key.
-				if (attribute2 is not null && (property.ValueGenerated == ValueGenerated.Never || property.IsKey()))
-					property.SetDefaultValueSql(attribute2.Expression);
+				if (defaultValueSqlAttribute is not null && (property.ValueGenerated == ValueGenerated.Never || property.IsKey()))
+					property.SetDefaultValueSql(defaultValueSqlAttribute.Expression);
 			}
 		}
 		return builder;
