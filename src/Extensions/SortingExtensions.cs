@@ -63,7 +63,7 @@ public static class SortingExtensions
 		foreach (var orderBy in orderBys)
 		{
 			// Only a trailing "DESC" in any case sorts descending; anything else sorts ascending.
-			var sortDirStrValue = orderBy.ToUpper().EndsWith("DESC") ? strOrderMethodDesc : strOrderMethod;
+			var orderMethodName = orderBy.ToUpper().EndsWith("DESC") ? strOrderMethodDesc : strOrderMethod;
 			var propOrFieldName = orderBy.Split(' ')[0].Trim(); // safely skip "asc"/"desc"
 			var type = typeof(T);
 
@@ -102,7 +102,6 @@ public static class SortingExtensions
 			}
 			else
 			{
-				memberOrProp = null;
 				memberOrProp = SearchMember(type, propOrFieldName);
 
 				// Exit if the member does not exist on the target
@@ -114,7 +113,7 @@ public static class SortingExtensions
 
 			var orderByExp = Expression.Lambda(propertyAccess, parameter);
 			// The call is built from the member's own type, so value-typed keys need no boxing.
-			resultExpression = Expression.Call(typeof(Queryable), sortDirStrValue, new[] { type, memberOrProp.GetMemberType() }, resultExpression, Expression.Quote(orderByExp));
+			resultExpression = Expression.Call(typeof(Queryable), orderMethodName, new[] { type, memberOrProp.GetMemberType() }, resultExpression, Expression.Quote(orderByExp));
 
 			// After the first key that is actually applied, the rest become secondary sorts, so
 			// skipped keys never use ThenBy.
