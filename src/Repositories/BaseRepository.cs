@@ -34,7 +34,7 @@ public abstract class BaseRepository<TEntity> : IDisposable, IAsyncDisposable
 
 	#region Dispose
 	/// <summary>
-	///		Выполняет высвобождения режеррв базы данных EF
+	///		Выполняет высвобождения резерва базы данных EF
 	/// </summary>
 	public virtual async ValueTask DisposeAsync()
 	{
@@ -195,14 +195,14 @@ public abstract class BaseRepository<TEntity> : IDisposable, IAsyncDisposable
 
 		// ToList materialises the entities once, so the returned collection holds the same
 		// instances the context tracks and, after Save, their generated keys.
-		var enumerable = models
+		var entities = models
 			.Select(m => m.ToEntity())
 			.ToList();
 
-		this.DbSet.AddRange(enumerable);
+		this.DbSet.AddRange(entities);
 		this.Save();
 
-		return enumerable;
+		return entities;
 	}
 
 	/// <summary>
@@ -463,7 +463,7 @@ public abstract class BaseRepository<TEntity> : IDisposable, IAsyncDisposable
 
 	#region Транзакции
 	/// <summary>
-	///   Инициирует новую транкнзакцию
+	///   Инициирует новую транзакцию
 	/// </summary>
 	/// <returns>Обертка для транзакции</returns>
 	public IDbContextTransaction BeginTransaction()
